@@ -615,7 +615,7 @@ namespace MendAndRecycleUpdate
 			Dictionary<ThingDef, int> dictionary = new Dictionary<ThingDef, int>(required);
 			foreach (Thing thing in candidates)
 			{
-				int num;
+				int num = 0;
 				bool flag = thing == null || thing.Destroyed || !dictionary.TryGetValue(thing.def, out num) || num <= 0;
 				if (!flag)
 				{
