@@ -283,10 +283,19 @@ namespace RimWorld
 
         private static bool TryFindBestBillIngredients(Bill bill, Pawn pawn, Thing billGiver, List<ThingCount> chosen)
         {
-            foreach (var ingredient in bill.recipe.ingredients)
+            return TryFindIngredients(bill.recipe.ingredients, pawn, billGiver, chosen, bill.ingredientSearchRadius, t => IsUsableIngredient(t, bill));
+        }
+
+        /// <summary>
+        /// Takes the nearest usable things each ingredient's filter allows until its count is met.
+        /// </summary>
+        private static bool TryFindIngredients(List<IngredientCount> ingredients, Pawn pawn, Thing destination, List<ThingCount> chosen, float searchRadius, Func<Thing, bool> usable)
+        {
+            var available = AvailableThings(pawn, destination, searchRadius);
+            foreach (var ingredient in ingredients)
             {
                 var needed = ingredient.GetBaseCount();
-                foreach (var thing in AvailableThings(pawn, billGiver, bill.ingredientSearchRadius).Where(t => ingredient.filter.Allows(t) && IsUsableIngredient(t, bill)))
+                foreach (var thing in available.Where(t => ingredient.filter.Allows(t) && usable(t)))
                 {
                     if (needed <= 0f)
                     {
@@ -324,28 +333,7 @@ namespace RimWorld
         public static bool TryFindBestFixedIngredients(List<IngredientCount> ingredients, Pawn pawn, Thing ingredientDestination, List<ThingCount> chosen, float searchRadius = 999f)
         {
             chosen.Clear();
-            foreach (var ingredient in ingredients)
-            {
-                var needed = ingredient.GetBaseCount();
-                foreach (var thing in AvailableThings(pawn, ingredientDestination, searchRadius).Where(t => ingredient.filter.Allows(t)))
-                {
-                    if (needed <= 0f)
-                    {
-                        break;
-                    }
-
-                    var count = (int)Math.Min(needed, thing.stackCount);
-                    chosen.Add(new ThingCount(thing, count));
-                    needed -= count;
-                }
-
-                if (needed > 0f)
-                {
-                    return false;
-                }
-            }
-
-            return true;
+            return TryFindIngredients(ingredients, pawn, ingredientDestination, chosen, searchRadius, t => true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -254,11 +254,6 @@ namespace Verse.AI
         {
             return new Job { def = def, targetA = targetA };
         }
-
-        public static Job MakeJob(JobDef def, LocalTargetInfo targetA, LocalTargetInfo targetB)
-        {
-            return new Job { def = def, targetA = targetA, targetB = targetB };
-        }
     }
 
     public class Toil
