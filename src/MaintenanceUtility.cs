@@ -128,6 +128,7 @@ namespace MendAndRecycleUpdate
 
         public static void InitializeRecipeFilters()
         {
+            EnsureRecipeFiltersConstrained();
         }
 
         /// <summary>
