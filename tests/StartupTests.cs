@@ -27,10 +27,10 @@ namespace MendAndRecycleUpdate.Tests
         public void StartupLoadsTheModItsJobDefAndStrings()
         {
             Assert.DoesNotContain(Log.Messages, line => !line.StartsWith("[message]"));
-            Assert.Single(LoadedModManager.ModHandles.OfType<MendAndRecycleUpdateMod>());
+            var mod = Assert.Single(LoadedModManager.ModHandles.OfType<MendAndRecycleUpdateMod>());
             Assert.Same(DefDatabase<JobDef>.GetNamed("MAR_DoMaintenanceBill"), MAR_DefOf.MAR_DoMaintenanceBill);
             Assert.Equal(typeof(JobDriver_MaintenanceBill), MAR_DefOf.MAR_DoMaintenanceBill.driverClass);
-            Assert.Equal("Mend and recycle (update)", LoadedModManager.ModHandles.OfType<MendAndRecycleUpdateMod>().Single().SettingsCategory());
+            Assert.Equal("Mend and recycle (update)", mod.SettingsCategory());
             Assert.Equal("Allow biocoded and tainted", "MendAndRecycle_Update_AllowSpecialBill".Translate());
             Assert.IsType<Bill_Maintenance>(BillUtility.MakeNewBill(Recipe("Repair_Weapon")));
             Assert.IsNotType<Bill_Maintenance>(BillUtility.MakeNewBill(DefDatabase<RecipeDef>.GetNamed("Make_Apparel_TribalA")));
