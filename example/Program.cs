@@ -1,10 +1,12 @@
 // The start: does the host game's part and no more. It starts the host stand-in with the mod, makes
 // a map with a bench, a colonist, a stockpile, a damaged item and material stacks, adds a
-// maintenance bill, lets the colonist take its work and ticks until the job ends.
+// maintenance bill, draws the settings window, the bill list and the bill's dialog once, lets the
+// colonist take its work and ticks until the job ends.
 // Arguments (all optional): recipe defName, item defName, item hit points.
 using System;
 using System.Linq;
 using RimWorld;
+using UnityEngine;
 using Verse;
 
 namespace MendAndRecycleUpdate.Example
@@ -55,6 +57,15 @@ namespace MendAndRecycleUpdate.Example
             var bill = BillUtility.MakeNewBill(recipe);
             ((IBillGiver)bench).BillStack.AddBill(bill);
             Console.WriteLine($"{bill.Label} at the {bench.LabelCap}, done by {colonist.LabelShort}");
+
+            // The player opens the mod's settings window, then the bench's bill list and the bill's dialog.
+            var settingsWindow = new Dialog_ModSettings(LoadedModManager.ModHandles.OfType<MendAndRecycleUpdateMod>().Single());
+            settingsWindow.DoWindowContents(new Rect(0f, 0f, 600f, 400f));
+            settingsWindow.Close();
+            ((IBillGiver)bench).BillStack.DoListing(400f);
+            var dialog = new Dialog_BillConfig(bill, bench.Position);
+            dialog.PreOpen();
+            dialog.DoWindowContents(new Rect(0f, 0f, 800f, 600f));
             Print("before", item, map);
 
             var job = new WorkGiver_DoBill().JobOnThing(colonist, bench);

@@ -109,7 +109,7 @@ namespace RimWorld
 
         protected virtual void DoConfigInterface(Rect rect, Color baseColor)
         {
-            Widgets.Label(rect, recipe.LabelCap + (StatusString == null ? string.Empty : " " + StatusString.Trim()));
+            Widgets.Label(rect, recipe.LabelCap + (string.IsNullOrWhiteSpace(StatusString) ? string.Empty : " " + StatusString.Trim()));
         }
 
         /// <summary>
