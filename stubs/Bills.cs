@@ -21,8 +21,10 @@ namespace RimWorld
     {
     }
 
-    public abstract class Bill : IExposable
+    public abstract class Bill : IExposable, ILoadReferenceable
     {
+        private static int nextID = 1;
+        public int loadID = nextID++;
         public RecipeDef recipe;
         public BillStack billStack;
         public ThingFilter ingredientFilter;
@@ -122,6 +124,11 @@ namespace RimWorld
             DoStatusLineInterface(new Rect(x, y + 53f, width, StatusLineMinHeight));
         }
 
+        public string GetUniqueLoadID()
+        {
+            return "Bill_" + loadID;
+        }
+
         public virtual Bill Clone()
         {
             var clone = (Bill)Activator.CreateInstance(GetType());
@@ -137,6 +144,8 @@ namespace RimWorld
 
         public virtual void ExposeData()
         {
+            Scribe_Values.Look(ref loadID, "loadID", 0);
+            nextID = Math.Max(nextID, loadID + 1);
             Scribe_Defs.Look(ref recipe, "recipe");
             Scribe_Deep.Look(ref ingredientFilter, "ingredientFilter");
             Scribe_Values.Look(ref ingredientSearchRadius, "ingredientSearchRadius", 999f);

@@ -24,6 +24,13 @@ namespace Verse
 
         public override string LabelShort => name ?? def.label;
 
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Values.Look(ref name, "name", null);
+            Scribe_Deep.Look(ref jobs, "jobs", this);
+        }
+
         /// <summary>
         /// Steps straight onto the cell: there is no pathfinding.
         /// </summary>
@@ -145,9 +152,13 @@ namespace Verse
         public int Count { get; }
     }
 
-    public class ThingCountClass
+    public class ThingCountClass : IExposable
     {
         public Thing thing;
+
+        private ThingCountClass()
+        {
+        }
 
         public ThingCountClass(Thing thing, int count)
         {
@@ -156,6 +167,14 @@ namespace Verse
         }
 
         public int Count { get; set; }
+
+        public void ExposeData()
+        {
+            Scribe_References.Look(ref thing, "thing");
+            var count = Count;
+            Scribe_Values.Look(ref count, "count", 0);
+            Count = count;
+        }
     }
 }
 
@@ -200,7 +219,7 @@ namespace Verse.AI
         Deadly
     }
 
-    public class Job
+    public class Job : IExposable
     {
         public JobDef def;
         public LocalTargetInfo targetA;
@@ -245,6 +264,23 @@ namespace Verse.AI
             }
 
             return targetQueueB ??= new List<LocalTargetInfo>();
+        }
+
+        /// <summary>
+        /// The target queues are left out: the ingredient toils empty them before the work toil,
+        /// the only toil that lasts past a tick.
+        /// </summary>
+        public void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_TargetInfo.Look(ref targetA, "targetA");
+            Scribe_TargetInfo.Look(ref targetB, "targetB");
+            Scribe_TargetInfo.Look(ref targetC, "targetC");
+            Scribe_Collections.Look(ref countQueue, "countQueue", LookMode.Value);
+            Scribe_Values.Look(ref count, "count", -1);
+            Scribe_Values.Look(ref haulMode, "haulMode", HaulMode.Undefined);
+            Scribe_References.Look(ref bill, "bill");
+            Scribe_Collections.Look(ref placedThings, "placedThings", LookMode.Deep);
         }
     }
 
@@ -488,6 +524,14 @@ namespace Verse.AI
         public void ExposeData()
         {
             Scribe_Values.Look(ref lastJobEndCondition, "lastJobEndCondition", JobCondition.None);
+            Scribe_Deep.Look(ref curJob, "curJob");
+            Scribe_Deep.Look(ref curDriver, "curDriver");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && curDriver != null)
+            {
+                curDriver.pawn = pawn;
+                curDriver.job = curJob;
+                curDriver.SetupToils();
+            }
         }
     }
 

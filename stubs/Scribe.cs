@@ -204,6 +204,30 @@ namespace Verse
         }
     }
 
+    public static class Scribe_TargetInfo
+    {
+        /// <summary>
+        /// A thing is kept by its load ID and found again with the references; a cell by its
+        /// coordinates.
+        /// </summary>
+        public static void Look(ref LocalTargetInfo value, string label)
+        {
+            if (Scribe.mode == LoadSaveMode.Saving)
+            {
+                Scribe.AddChild(label).InnerText = value.Thing?.GetUniqueLoadID() ?? Scribe.ToText(value.Cell);
+            }
+            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                var text = Scribe.Child(label)?.InnerText;
+                value = text != null && text.StartsWith("(") ? IntVec3.FromString(text) : IntVec3.Invalid;
+            }
+            else if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs && Scribe.Child(label)?.InnerText is string id && Scribe.loadedReferences.TryGetValue(id, out var found))
+            {
+                value = (Thing)found;
+            }
+        }
+    }
+
     public static class Scribe_Deep
     {
         public static void Look<T>(ref T value, string label, params object[] ctorArgs)

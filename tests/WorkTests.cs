@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using RimWorld;
@@ -85,6 +86,41 @@ namespace MendAndRecycleUpdate.Tests
             Assert.Contains(sword.Position, stockpile.cells);
             Assert.Equal(15, Count("Steel"));
             Assert.True(colonist.skills.GetSkill(bill.recipe.workSkill).xpSinceLastLevel > 0f);
+        }
+
+        [Fact]
+        public void RepairSavedMidWorkResumesFromTheLoadedGameOnTheLoadedItem()
+        {
+            var sword = Spawn("MeleeWeapon_LongSword", 1, new IntVec3(5, 0, 5), 50);
+            Spawn("Steel", 25, new IntVec3(3, 0, 3));
+            AddBill("Repair_Weapon");
+            colonist.jobs.StartJob(new WorkGiver_DoBill().JobOnThing(colonist, bench));
+            for (var tick = 0; tick < 100; tick++)
+            {
+                Current.Game.DoSingleTick();
+            }
+
+            var workLeft = ((JobDriver_DoBill)colonist.jobs.curDriver).workLeft;
+            var path = Path.GetTempFileName();
+            GameDataSaveLoader.SaveGame(path);
+            GameDataSaveLoader.LoadGame(path);
+            File.Delete(path);
+
+            var loadedMap = Current.Game.maps.Single();
+            var loadedColonist = loadedMap.Pawns.Single();
+            var loadedSword = loadedMap.listerThings.AllThings.Single(thing => thing.def == sword.def);
+            var driver = Assert.IsType<JobDriver_MaintenanceBill>(loadedColonist.jobs.curDriver);
+            Assert.NotSame(sword, loadedSword);
+            Assert.Same(loadedSword, typeof(JobDriver_MaintenanceBill).GetField("maintenanceTarget", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver));
+            Assert.Equal(workLeft, driver.workLeft);
+            for (var tick = 0; loadedColonist.jobs.curJob != null && tick < 10000; tick++)
+            {
+                Current.Game.DoSingleTick();
+            }
+
+            Assert.Equal(JobCondition.Succeeded, loadedColonist.jobs.lastJobEndCondition);
+            Assert.Equal(loadedSword.MaxHitPoints, loadedSword.HitPoints);
+            Assert.Equal(0, loadedMap.listerThings.AllThings.Where(thing => thing.def.defName == "Steel").Sum(thing => thing.stackCount));
         }
 
         [Fact]
