@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using MendAndRecycleUpdate;
 using RimWorld;
@@ -47,6 +48,26 @@ namespace MendAndRecycleUpdate.Tests
             Assert.Equal(new[] { "Mend and recycle (update)", "[x] " + label }, drawn.Take(2));
             Assert.True(MendAndRecycleUpdateMod.Settings.allowBiocodedAndTaintedByDefault);
             Assert.True(AddBill("Repair_Weapon", Bench("FueledSmithy")).allowBiocodedAndTainted);
+        }
+
+        [Fact]
+        public void SettingsWrittenWhenTheWindowClosesComeBackOnTheNextLoad()
+        {
+            var configFolder = GenFilePaths.ConfigFolderPath;
+            GenFilePaths.ConfigFolderPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            try
+            {
+                var mod = LoadedModManager.ModHandles.OfType<MendAndRecycleUpdateMod>().Single();
+                MendAndRecycleUpdateMod.Settings.allowBiocodedAndTaintedByDefault = true;
+                new Dialog_ModSettings(mod).Close();
+
+                Assert.True(LoadedModManager.ReadModSettings<MendAndRecycleUpdateSettings>(mod.Content.PackageId, nameof(MendAndRecycleUpdateMod)).allowBiocodedAndTaintedByDefault);
+            }
+            finally
+            {
+                Directory.Delete(GenFilePaths.ConfigFolderPath, true);
+                GenFilePaths.ConfigFolderPath = configFolder;
+            }
         }
 
         [Fact]

@@ -61,6 +61,15 @@ namespace MendAndRecycleUpdate.Tests
             return map.listerThings.AllThings.Where(thing => thing.def.defName == defName).Sum(thing => thing.stackCount);
         }
 
+        private static Map SaveAndLoad()
+        {
+            var path = Path.GetTempFileName();
+            GameDataSaveLoader.SaveGame(path);
+            GameDataSaveLoader.LoadGame(path);
+            File.Delete(path);
+            return Current.Game.maps.Single();
+        }
+
         private void Work(Job job, System.Action<int> everyTick = null)
         {
             colonist.jobs.StartJob(job);
@@ -101,12 +110,8 @@ namespace MendAndRecycleUpdate.Tests
             }
 
             var workLeft = ((JobDriver_DoBill)colonist.jobs.curDriver).workLeft;
-            var path = Path.GetTempFileName();
-            GameDataSaveLoader.SaveGame(path);
-            GameDataSaveLoader.LoadGame(path);
-            File.Delete(path);
 
-            var loadedMap = Current.Game.maps.Single();
+            var loadedMap = SaveAndLoad();
             var loadedColonist = loadedMap.Pawns.Single();
             var loadedSword = loadedMap.listerThings.AllThings.Single(thing => thing.def == sword.def);
             var driver = Assert.IsType<JobDriver_MaintenanceBill>(loadedColonist.jobs.curDriver);
@@ -121,6 +126,22 @@ namespace MendAndRecycleUpdate.Tests
             Assert.Equal(JobCondition.Succeeded, loadedColonist.jobs.lastJobEndCondition);
             Assert.Equal(loadedSword.MaxHitPoints, loadedSword.HitPoints);
             Assert.Equal(0, loadedMap.listerThings.AllThings.Where(thing => thing.def.defName == "Steel").Sum(thing => thing.stackCount));
+        }
+
+        [Fact]
+        public void LoadingDropsABillTheBenchCannotServeAndKeepsTheOthersNarrowedWithTheirFlag()
+        {
+            AddBill("Repair_ApparelArmor");
+            var weaponBill = (Bill_Maintenance)AddBill("Repair_Weapon");
+            weaponBill.allowBiocodedAndTainted = true;
+            weaponBill.ingredientFilter.SetAllow(DefDatabase<ThingDef>.GetNamed("Gun_Revolver"), true);
+
+            var loadedBench = SaveAndLoad().listerThings.AllThings.OfType<Building_WorkTable>().Single();
+
+            var loadedBill = Assert.IsType<Bill_Maintenance>(Assert.Single(loadedBench.BillStack.Bills));
+            Assert.Equal(weaponBill.recipe, loadedBill.recipe);
+            Assert.True(loadedBill.allowBiocodedAndTainted);
+            Assert.Equal(new[] { "MeleeWeapon_LongSword" }, loadedBill.ingredientFilter.AllowedThingDefs.Select(def => def.defName));
         }
 
         [Fact]
