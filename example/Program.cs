@@ -1,9 +1,10 @@
 // The start: does the host game's part and no more. It starts the host stand-in with the mod, makes
 // a map with a bench, a colonist, a stockpile, a damaged item and material stacks, adds a
 // maintenance bill, draws the settings window, the bill list and the bill's dialog once, lets the
-// colonist take its work and ticks until the job ends.
+// colonist take its work, saves and loads the game partway through, and ticks until the job ends.
 // Arguments (all optional): recipe defName, item defName, item hit points.
 using System;
+using System.IO;
 using System.Linq;
 using RimWorld;
 using UnityEngine;
@@ -81,6 +82,18 @@ namespace MendAndRecycleUpdate.Example
             {
                 Current.Game.DoSingleTick();
                 ticks++;
+                if (ticks == 100)
+                {
+                    // The player saves partway through the work and goes on from the loaded save.
+                    var path = Path.Combine(AppContext.BaseDirectory, "Saves", "example.xml");
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    GameDataSaveLoader.SaveGame(path);
+                    GameDataSaveLoader.LoadGame(path);
+                    map = Current.Game.maps.Single();
+                    colonist = map.Pawns.Single();
+                    item = map.listerThings.AllThings.Single(thing => thing.thingIDNumber == item.thingIDNumber);
+                    Console.WriteLine($"saved and loaded at tick {ticks}: {colonist.LabelShort} is on {colonist.jobs.curJob?.RecipeDef?.label}, {((JobDriver_DoBill)colonist.jobs.curDriver).workLeft} work left");
+                }
             }
 
             Console.WriteLine($"job ended after {ticks} ticks: {colonist.jobs.lastJobEndCondition}");

@@ -32,8 +32,7 @@ namespace Verse
     {
         Value,
         Deep,
-        Def,
-        Reference
+        Def
     }
 
     public static class Scribe
@@ -284,7 +283,7 @@ namespace Verse
                     }
                     else
                     {
-                        Scribe.AddChild("li").InnerText = item is Def def ? def.defName : item is ILoadReferenceable reference ? reference.GetUniqueLoadID() : Scribe.ToText(item);
+                        Scribe.AddChild("li").InnerText = item is Def def ? def.defName : Scribe.ToText(item);
                     }
                 }
 
@@ -312,11 +311,8 @@ namespace Verse
                         case LookMode.Def:
                             list.Add((T)typeof(DefDatabase<>).MakeGenericType(typeof(T)).GetMethod("GetNamedSilentFail").Invoke(null, new object[] { itemNode.InnerText }));
                             break;
-                        case LookMode.Value:
-                            list.Add((T)Scribe.FromText(typeof(T), itemNode.InnerText));
-                            break;
                         default:
-                            list.Add(default);
+                            list.Add((T)Scribe.FromText(typeof(T), itemNode.InnerText));
                             break;
                     }
                 }
@@ -328,10 +324,6 @@ namespace Verse
                     if (lookMode == LookMode.Deep && list[i] is IExposable exposable)
                     {
                         Scribe.ExposeIn(exposable, items[i]);
-                    }
-                    else if (lookMode == LookMode.Reference && Scribe.mode == LoadSaveMode.ResolvingCrossRefs)
-                    {
-                        list[i] = Scribe.loadedReferences.TryGetValue(items[i].InnerText, out var found) ? (T)found : default;
                     }
                 }
             }
