@@ -220,9 +220,14 @@ namespace Verse
                 var text = Scribe.Child(label)?.InnerText;
                 value = text != null && text.StartsWith("(") ? IntVec3.FromString(text) : IntVec3.Invalid;
             }
-            else if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs && Scribe.Child(label)?.InnerText is string id && Scribe.loadedReferences.TryGetValue(id, out var found))
+            else if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs)
             {
-                value = (Thing)found;
+                var thing = value.Thing;
+                Scribe_References.Look(ref thing, label);
+                if (thing != null)
+                {
+                    value = thing;
+                }
             }
         }
     }
