@@ -412,9 +412,9 @@ namespace MendAndRecycleUpdate
             }
 
             var billGiver = giver as Thing;
-            int skippedInvalidTargets = 0;
+            int vanillaCandidates = 0;
             int skippedMissingMaterials = 0;
-            int skippedBlockedTargets = 0;
+            int scannedCandidates = 0;
             // Distinct keeps a thing that appears in several chosen entries from being tried
             // twice. Candidates keep the order of chosenIngThings.
             var targetCandidates = chosenIngThings
@@ -426,14 +426,14 @@ namespace MendAndRecycleUpdate
                     billGiver,
                     bill as Bill_Maintenance))
                 .ToList();
-            skippedInvalidTargets = targetCandidates.Count;
+            vanillaCandidates = targetCandidates.Count;
 
             List<IngredientCount> firstMissingRequirements = null;
             Thing selectedTarget;
             // First pass: only targets the base ingredient search already picked.
             if (TryMakeJobForTargets(pawn, bill, billGiver, targetCandidates, out __result, out selectedTarget, ref skippedMissingMaterials, ref firstMissingRequirements))
             {
-                MaintenanceUtility.DebugLogMaintenanceJobSelection(bill, billGiver, pawn, selectedTarget, skippedInvalidTargets, skippedBlockedTargets, skippedMissingMaterials, "selected");
+                MaintenanceUtility.DebugLogMaintenanceJobSelection(bill, billGiver, pawn, selectedTarget, vanillaCandidates, scannedCandidates, skippedMissingMaterials, "selected");
                 return false;
             }
 
@@ -452,10 +452,10 @@ namespace MendAndRecycleUpdate
                     }
                 }
 
-                skippedBlockedTargets = extraTargets.Count;
+                scannedCandidates = extraTargets.Count;
                 if (TryMakeJobForTargets(pawn, bill, billGiver, extraTargets, out __result, out selectedTarget, ref skippedMissingMaterials, ref firstMissingRequirements))
                 {
-                    MaintenanceUtility.DebugLogMaintenanceJobSelection(bill, billGiver, pawn, selectedTarget, skippedInvalidTargets, skippedBlockedTargets, skippedMissingMaterials, "selected-scan");
+                    MaintenanceUtility.DebugLogMaintenanceJobSelection(bill, billGiver, pawn, selectedTarget, vanillaCandidates, scannedCandidates, skippedMissingMaterials, "selected-scan");
                     return false;
                 }
             }
@@ -467,7 +467,7 @@ namespace MendAndRecycleUpdate
                 JobFailReason.Is("MissingMaterials".Translate(firstMissingRequirements.Select(x => x.Summary).ToCommaList()), bill.Label);
             }
 
-            MaintenanceUtility.DebugLogMaintenanceJobSelection(bill, billGiver, pawn, null, skippedInvalidTargets, skippedBlockedTargets, skippedMissingMaterials, "no-material-target");
+            MaintenanceUtility.DebugLogMaintenanceJobSelection(bill, billGiver, pawn, null, vanillaCandidates, scannedCandidates, skippedMissingMaterials, "no-material-target");
             __result = null;
             // Returning null with false tells the caller no job is possible, and the original
             // search does not run.
