@@ -58,7 +58,7 @@ namespace MendAndRecycleUpdate.Tests
 
         private int Count(string defName)
         {
-            return map.listerThings.AllThings.Where(thing => thing.def.defName == defName).Sum(thing => thing.stackCount);
+            return Current.Game.maps.Single().listerThings.AllThings.Where(thing => thing.def.defName == defName).Sum(thing => thing.stackCount);
         }
 
         private static Map SaveAndLoad()
@@ -125,7 +125,7 @@ namespace MendAndRecycleUpdate.Tests
 
             Assert.Equal(JobCondition.Succeeded, loadedColonist.jobs.lastJobEndCondition);
             Assert.Equal(loadedSword.MaxHitPoints, loadedSword.HitPoints);
-            Assert.Equal(0, loadedMap.listerThings.AllThings.Where(thing => thing.def.defName == "Steel").Sum(thing => thing.stackCount));
+            Assert.Equal(0, Count("Steel"));
         }
 
         [Fact]
