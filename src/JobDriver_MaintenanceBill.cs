@@ -39,9 +39,8 @@ namespace MendAndRecycleUpdate
 			base.AddEndCondition(delegate
 			{
 				Thing thing = this.GetActor().jobs.curJob.GetTarget(TargetIndex.A).Thing;
-				bool flag19 = thing is Building && !thing.Spawned;
 				JobCondition result;
-				if (flag19)
+				if (thing is Building && !thing.Spawned)
 				{
 					result = JobCondition.Incompletable;
 				}
@@ -57,22 +56,18 @@ namespace MendAndRecycleUpdate
 			this.FailOn(delegate
 			{
 				IBillGiver billGiver = base.job.GetTarget(TargetIndex.A).Thing as IBillGiver;
-				bool flag19;
 				if (billGiver != null)
 				{
-					bool deletedOrDereferenced = base.job.bill.DeletedOrDereferenced;
-					if (deletedOrDereferenced)
+					if (base.job.bill.DeletedOrDereferenced)
 					{
 						return true;
 					}
-					bool flag = !billGiver.CurrentlyUsableForBills();
-					if (flag)
+					if (!billGiver.CurrentlyUsableForBills())
 					{
 						return true;
 					}
 				}
-				flag19 = false;
-				return flag19;
+				return false;
 			});
 			// Built ahead of time so the jump toil below can point at it.
 			Toil gotoBillGiver = Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.InteractionCell);
@@ -114,8 +109,7 @@ namespace MendAndRecycleUpdate
 				// XP is ticks worked × 0.1 × the recipe's learn factor; for example, 500 ticks at
 				// a factor of 1 gives 50 XP. It is skipped when the recipe has no work skill or
 				// the pawn has no skills.
-				bool flag87 = curJob.RecipeDef.workSkill != null && actor.skills != null;
-				if (flag87)
+				if (curJob.RecipeDef.workSkill != null && actor.skills != null)
 				{
 					float xp = jobDriver_DoBill.ticksSpentDoingRecipeWork * 0.1f * curJob.RecipeDef.workSkillLearnFactor;
 					actor.skills.GetSkill(curJob.RecipeDef.workSkill).Learn(xp, false);
@@ -126,8 +120,7 @@ namespace MendAndRecycleUpdate
 				// Prefers a placed ingredient that counts as a maintenance item and falls back to
 				// the target recorded at the start.
 				Thing thing = ingredients.FirstOrDefault((Thing x) => MaintenanceUtility.IsMaintenanceItem(x)) ?? this.maintenanceTarget;
-				bool flag88 = thing == null;
-				if (flag88)
+				if (thing == null)
 				{
 					MaintenanceUtility.DebugLogMaintenanceFinish(curJob, actor, null, ingredients, null, "missing-target", this.TrackedMaterialsText());
 					actor.jobs.EndCurrentJob(JobCondition.Incompletable, true);
@@ -136,19 +129,16 @@ namespace MendAndRecycleUpdate
 				{
 					// Puts the target at the front when it was not among the placed things, so
 					// bill notifications and the restore step also see it.
-					bool flag89 = !ingredients.Contains(thing);
-					if (flag89)
+					if (!ingredients.Contains(thing))
 					{
 						ingredients.Insert(0, thing);
 					}
-					bool flag90 = MaintenanceUtility.IsRepairRecipe(curJob.RecipeDef);
 					List<Thing> list;
-					if (flag90)
+					if (MaintenanceUtility.IsRepairRecipe(curJob.RecipeDef))
 					{
 						// If consumption fails, ingredients left unspawned are put back near the
 						// pawn before the job ends as incompletable.
-						bool flag91 = !this.ConsumeRepairMaterials(actor, curJob, ingredients, thing);
-						if (flag91)
+						if (!this.ConsumeRepairMaterials(actor, curJob, ingredients, thing))
 						{
 							MaintenanceUtility.WarnRepairConsumptionFailed(curJob, actor, thing, this.TrackedMaterialsText());
 							JobDriver_MaintenanceBill.RestoreUnfinishedRepairThings(actor, ingredients, thing);
@@ -159,8 +149,7 @@ namespace MendAndRecycleUpdate
 						{
 							// The repaired item is taken off the map and returned as the single
 							// product, to be hauled or dropped by StoreProductsOrDrop.
-							bool spawned = thing.Spawned;
-							if (spawned)
+							if (thing.Spawned)
 							{
 								thing.DeSpawnOrDeselect(DestroyMode.Vanish);
 							}
@@ -176,8 +165,7 @@ namespace MendAndRecycleUpdate
 						RecipeDef storedRecipe = MaintenanceUtility.FindCraftRecipe(thing.def, curJob.GetTarget(TargetIndex.A).Thing?.def, null);
 						Dictionary<ThingDef, int> materials = MaintenanceUtility.CalculateRequirements(thing, storedRecipe, false);
 						list = MaintenanceUtility.MakeProducts(materials);
-						bool flag92 = !thing.Destroyed;
-						if (flag92)
+						if (!thing.Destroyed)
 						{
 							thing.Destroy(DestroyMode.Vanish);
 						}
@@ -199,14 +187,12 @@ namespace MendAndRecycleUpdate
 		private static Thing FindMaintenanceTargetInJob(Job job)
 		{
 			List<LocalTargetInfo> targetQueue = job.GetTargetQueue(TargetIndex.B);
-			bool flag = !targetQueue.NullOrEmpty<LocalTargetInfo>();
-			if (flag)
+			if (!targetQueue.NullOrEmpty<LocalTargetInfo>())
 			{
 				for (int i = 0; i < targetQueue.Count; i++)
 				{
 					Thing thing = targetQueue[i].Thing;
-					bool flag2 = MaintenanceUtility.IsMaintenanceItem(thing);
-					if (flag2)
+					if (MaintenanceUtility.IsMaintenanceItem(thing))
 					{
 						return thing;
 					}
@@ -223,9 +209,8 @@ namespace MendAndRecycleUpdate
 		private static List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord> FindMaintenanceMaterialsInJob(Job job, Thing target)
 		{
 			List<LocalTargetInfo> list = job.GetTargetQueue(TargetIndex.B);
-			bool flag = list.NullOrEmpty<LocalTargetInfo>() || job.countQueue.NullOrEmpty<int>();
 			List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord> result;
-			if (flag)
+			if (list.NullOrEmpty<LocalTargetInfo>() || job.countQueue.NullOrEmpty<int>())
 			{
 				result = new List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>();
 			}
@@ -237,8 +222,7 @@ namespace MendAndRecycleUpdate
 				{
 					Thing thing = list[i].Thing;
 					int num2 = job.countQueue[i];
-					bool flag2 = thing != null && thing != target && num2 > 0;
-					if (flag2)
+					if (thing != null && thing != target && num2 > 0)
 					{
 						list2.Add(new JobDriver_MaintenanceBill.MaintenanceIngredientRecord(thing, num2));
 					}
@@ -261,9 +245,8 @@ namespace MendAndRecycleUpdate
 			this.lastRepairConsumptionRemainder = "none";
 			this.lastRepairConsumptionLog.Clear();
 			// No requirements counts as a failed repair, not a free one.
-			bool flag = dictionary.Count == 0;
 			bool result;
-			if (flag)
+			if (dictionary.Count == 0)
 			{
 				this.lastRepairConsumptionRemainder = "no-requirements";
 				result = false;
@@ -278,8 +261,7 @@ namespace MendAndRecycleUpdate
 				}
 				JobDriver_MaintenanceBill.AddMaterialCandidate(dictionary2, actor.carryTracker?.CarriedThing, dictionary, target, "carry");
 				Map map = actor.Map;
-				bool flag2 = map != null;
-				if (flag2)
+				if (map != null)
 				{
 					IntVec3 cell = curJob.GetTarget(TargetIndex.C).Cell;
 					// Searches within radius 8 of the ingredient cell, the pawn, and the bench's
@@ -287,15 +269,13 @@ namespace MendAndRecycleUpdate
 					JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, cell, map, dictionary, target, "ingredientCell", 8f);
 					JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, actor.Position, map, dictionary, target, "actor", 8f);
 					Thing thing2 = curJob.GetTarget(TargetIndex.A).Thing;
-					bool flag3 = thing2 != null;
-					if (flag3)
+					if (thing2 != null)
 					{
 						JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, thing2.InteractionCell, map, dictionary, target, "benchInteraction", 8f);
 						JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, thing2.Position, map, dictionary, target, "bench", 8f);
 					}
 				}
-				bool flag4 = !this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>();
-				if (flag4)
+				if (!this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>())
 				{
 					for (int j = 0; j < this.maintenanceMaterials.Count; j++)
 					{
@@ -305,8 +285,7 @@ namespace MendAndRecycleUpdate
 				}
 				// A dry run on a copy, so nothing is destroyed when the materials fall short.
 				Dictionary<ThingDef, int> remaining = JobDriver_MaintenanceBill.RemainingAfterCandidates(dictionary, dictionary2.Keys);
-				bool flag5 = !JobDriver_MaintenanceBill.AllMaterialsConsumed(remaining);
-				if (flag5)
+				if (!JobDriver_MaintenanceBill.AllMaterialsConsumed(remaining))
 				{
 					this.lastRepairConsumptionRemainder = JobDriver_MaintenanceBill.RemainingMaterialsText(remaining);
 					result = false;
@@ -319,8 +298,7 @@ namespace MendAndRecycleUpdate
 					foreach (KeyValuePair<Thing, string> keyValuePair in dictionary2)
 					{
 						this.TryConsumeMaterialThing(keyValuePair.Key, dictionary, hashSet, target, keyValuePair.Value);
-						bool flag6 = JobDriver_MaintenanceBill.AllMaterialsConsumed(dictionary);
-						if (flag6)
+						if (JobDriver_MaintenanceBill.AllMaterialsConsumed(dictionary))
 						{
 							break;
 						}
@@ -338,14 +316,12 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static void RestoreUnfinishedRepairThings(Pawn actor, List<Thing> ingredients, Thing target)
 		{
-			bool flag = actor?.Map == null || ingredients.NullOrEmpty<Thing>();
-			if (!flag)
+			if (actor?.Map != null && !ingredients.NullOrEmpty())
 			{
 				for (int i = 0; i < ingredients.Count; i++)
 				{
 					Thing thing = ingredients[i];
-					bool flag2 = thing != null && !thing.Destroyed && !thing.Spawned;
-					if (flag2)
+					if (thing != null && !thing.Destroyed && !thing.Spawned)
 					{
 						GenPlace.TryPlaceThing(thing, actor.Position, actor.Map, ThingPlaceMode.Near, null, null, null);
 					}
@@ -360,18 +336,15 @@ namespace MendAndRecycleUpdate
 		private Dictionary<ThingDef, int> RequiredMaterialCounts(Job curJob, Thing target)
 		{
 			Dictionary<ThingDef, int> dictionary = new Dictionary<ThingDef, int>();
-			bool flag = !this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>();
 			Dictionary<ThingDef, int> result;
-			if (flag)
+			if (!this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>())
 			{
 				for (int i = 0; i < this.maintenanceMaterials.Count; i++)
 				{
 					JobDriver_MaintenanceBill.MaintenanceIngredientRecord maintenanceIngredientRecord = this.maintenanceMaterials[i];
-					bool flag2 = maintenanceIngredientRecord.thingDef != null && maintenanceIngredientRecord.count > 0;
-					if (flag2)
+					if (maintenanceIngredientRecord.thingDef != null && maintenanceIngredientRecord.count > 0)
 					{
-						bool flag3 = !dictionary.ContainsKey(maintenanceIngredientRecord.thingDef);
-						if (flag3)
+						if (!dictionary.ContainsKey(maintenanceIngredientRecord.thingDef))
 						{
 							dictionary[maintenanceIngredientRecord.thingDef] = 0;
 						}
@@ -395,18 +368,15 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private void TryConsumeMaterialThing(Thing thing, Dictionary<ThingDef, int> remaining, HashSet<Thing> consumed, Thing target, string source)
 		{
-			bool flag = thing == null || thing == target || thing.Destroyed || consumed.Contains(thing);
-			if (!flag)
+			if (thing != null && thing != target && !thing.Destroyed && !consumed.Contains(thing))
 			{
 				int num;
-				bool flag2 = !remaining.TryGetValue(thing.def, out num) || num <= 0;
-				if (!flag2)
+				if (remaining.TryGetValue(thing.def, out num) && num > 0)
 				{
 					int num2 = Math.Min(num, thing.stackCount);
 					int stackCount = thing.stackCount;
 					consumed.Add(thing);
-					bool flag3 = num2 >= thing.stackCount;
-					if (flag3)
+					if (num2 >= thing.stackCount)
 					{
 						thing.Destroy(DestroyMode.Vanish);
 					}
@@ -450,9 +420,8 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private string TrackedMaterialsText()
 		{
-			bool flag = this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>();
 			string result;
-			if (flag)
+			if (this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>())
 			{
 				result = "tracked=none required=" + (this.lastRepairRequiredMaterials ?? "n/a") + " remainingAfterConsume=" + (this.lastRepairConsumptionRemainder ?? "n/a") + " consumed=" + this.ConsumptionText();
 			}
@@ -472,9 +441,8 @@ namespace MendAndRecycleUpdate
 			List<string> list = (from pair in remaining
 			where pair.Value > 0
 			select pair.Key.defName + "x" + pair.Value.ToString()).ToList<string>();
-			bool flag = list.Count == 0;
 			string result;
-			if (flag)
+			if (list.Count == 0)
 			{
 				result = "none";
 			}
@@ -490,9 +458,8 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static string MaterialsText(Dictionary<ThingDef, int> materials)
 		{
-			bool flag = materials.NullOrEmpty<ThingDef, int>();
 			string result;
-			if (flag)
+			if (materials.NullOrEmpty<ThingDef, int>())
 			{
 				result = "none";
 			}
@@ -507,9 +474,8 @@ namespace MendAndRecycleUpdate
 
 		private string ConsumptionText()
 		{
-			bool flag = this.lastRepairConsumptionLog.Count == 0;
 			string result;
-			if (flag)
+			if (this.lastRepairConsumptionLog.Count == 0)
 			{
 				result = "none";
 			}
@@ -528,18 +494,15 @@ namespace MendAndRecycleUpdate
 		private static List<Thing> CalculatePlacedIngredients(Job job)
 		{
 			List<Thing> list = new List<Thing>();
-			bool flag = job.placedThings != null;
-			if (flag)
+			if (job.placedThings != null)
 			{
 				for (int i = 0; i < job.placedThings.Count; i++)
 				{
 					ThingCountClass thingCountClass = job.placedThings[i];
-					bool flag2 = thingCountClass.Count > 0 && thingCountClass.thing != null;
-					if (flag2)
+					if (thingCountClass.Count > 0 && thingCountClass.thing != null)
 					{
 						Thing thing;
-						bool flag3 = thingCountClass.Count < thingCountClass.thing.stackCount;
-						if (flag3)
+						if (thingCountClass.Count < thingCountClass.thing.stackCount)
 						{
 							thing = thingCountClass.thing.SplitOff(thingCountClass.Count);
 						}
@@ -562,8 +525,7 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static void AddMaterialCandidatesNearCell(Dictionary<Thing, string> candidates, IntVec3 center, Map map, Dictionary<ThingDef, int> remaining, Thing target, string source, float radius)
 		{
-			bool flag = !center.IsValid || map == null;
-			if (!flag)
+			if (center.IsValid && map != null)
 			{
 				foreach (IntVec3 cell in GenRadial.RadialCellsAround(center, radius, true))
 				{
@@ -577,8 +539,7 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static void AddMaterialCandidatesAtCell(Dictionary<Thing, string> candidates, IntVec3 cell, Map map, Dictionary<ThingDef, int> remaining, Thing target, string source)
 		{
-			bool flag = !cell.IsValid || map == null || !cell.InBounds(map);
-			if (!flag)
+			if (cell.IsValid && map != null && cell.InBounds(map))
 			{
 				List<Thing> list = cell.GetThingList(map).ToList<Thing>();
 				for (int i = 0; i < list.Count; i++)
@@ -594,12 +555,10 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static void AddMaterialCandidate(Dictionary<Thing, string> candidates, Thing thing, Dictionary<ThingDef, int> remaining, Thing target, string source)
 		{
-			bool flag = thing == null || thing == target || thing.Destroyed || candidates.ContainsKey(thing);
-			if (!flag)
+			if (thing != null && thing != target && !thing.Destroyed && !candidates.ContainsKey(thing))
 			{
 				int num;
-				bool flag2 = !remaining.TryGetValue(thing.def, out num) || num <= 0;
-				if (!flag2)
+				if (remaining.TryGetValue(thing.def, out num) && num > 0)
 				{
 					candidates[thing] = source;
 				}
@@ -616,8 +575,7 @@ namespace MendAndRecycleUpdate
 			foreach (Thing thing in candidates)
 			{
 				int num = 0;
-				bool flag = thing == null || thing.Destroyed || !dictionary.TryGetValue(thing.def, out num) || num <= 0;
-				if (!flag)
+				if (thing != null && !thing.Destroyed && dictionary.TryGetValue(thing.def, out num) && num > 0)
 				{
 					dictionary[thing.def] = num - Math.Min(num, thing.stackCount);
 				}
@@ -633,15 +591,13 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static void StoreProductsOrDrop(Pawn actor, Bill bill, List<Thing> products)
 		{
-			bool flag = products.NullOrEmpty<Thing>();
-			if (flag)
+			if (products.NullOrEmpty<Thing>())
 			{
 				actor.jobs.EndCurrentJob(JobCondition.Succeeded, true);
 			}
 			else
 			{
-				bool flag2 = bill.GetStoreMode() == BillStoreModeDefOf.DropOnFloor;
-				if (flag2)
+				if (bill.GetStoreMode() == BillStoreModeDefOf.DropOnFloor)
 				{
 					for (int i = 0; i < products.Count; i++)
 					{
@@ -657,21 +613,18 @@ namespace MendAndRecycleUpdate
 					}
 					Thing thing = products[0];
 					IntVec3 invalid = IntVec3.Invalid;
-					bool flag3 = bill.GetStoreMode() == BillStoreModeDefOf.BestStockpile;
-					if (flag3)
+					if (bill.GetStoreMode() == BillStoreModeDefOf.BestStockpile)
 					{
 						StoreUtility.TryFindBestBetterStoreCellFor(thing, actor, actor.Map, StoragePriority.Unstored, actor.Faction, out invalid, true);
 					}
 					else
 					{
-						bool flag4 = bill.GetStoreMode() == BillStoreModeDefOf.SpecificStockpile;
-						if (flag4)
+						if (bill.GetStoreMode() == BillStoreModeDefOf.SpecificStockpile)
 						{
 							StoreUtility.TryFindBestBetterStoreCellForIn(thing, actor, actor.Map, StoragePriority.Unstored, actor.Faction, bill.GetSlotGroup(), out invalid, true);
 						}
 					}
-					bool flag5 = invalid.IsValid && actor.carryTracker.TryStartCarry(thing);
-					if (flag5)
+					if (invalid.IsValid && actor.carryTracker.TryStartCarry(thing))
 					{
 						// Starting the haul job ends this one with Succeeded.
 						actor.jobs.StartJob(HaulAIUtility.HaulToCellStorageJob(actor, thing, invalid, false), JobCondition.Succeeded, null, false, true, null, null, false, false, null, false, true, false);
