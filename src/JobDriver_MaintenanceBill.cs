@@ -86,9 +86,9 @@ namespace MendAndRecycleUpdate
 			yield return Toils_Jump.JumpIf(gotoBillGiver, () => base.job.GetTargetQueue(TargetIndex.B).NullOrEmpty<LocalTargetInfo>());
 			// B holds the ingredients, A is the bench and C is the cell where ingredients are
 			// placed.
-			foreach (Toil toil2 in JobDriver_DoBill.CollectIngredientsToils(TargetIndex.B, TargetIndex.A, TargetIndex.C, false, true, false))
+			foreach (Toil collectToil in JobDriver_DoBill.CollectIngredientsToils(TargetIndex.B, TargetIndex.A, TargetIndex.C, false, true, false))
 			{
-				yield return toil2;
+				yield return collectToil;
 			}
 			yield return gotoBillGiver;
 			// Fails if a placed ingredient despawns, becomes null or forbidden, or if the bench's
@@ -133,7 +133,7 @@ namespace MendAndRecycleUpdate
 					{
 						ingredients.Insert(0, thing);
 					}
-					List<Thing> list;
+					List<Thing> products;
 					if (MaintenanceUtility.IsRepairRecipe(curJob.RecipeDef))
 					{
 						// If consumption fails, ingredients left unspawned are put back near the
@@ -154,27 +154,27 @@ namespace MendAndRecycleUpdate
 								thing.DeSpawnOrDeselect(DestroyMode.Vanish);
 							}
 							thing.HitPoints = thing.MaxHitPoints;
-							list = new List<Thing>();
-							list.Add(thing);
+							products = new List<Thing>();
+							products.Add(thing);
 						}
 					}
 					else
 					{
 						// Recycling looks up the craft recipe for the item at this bench's def,
 						// turns its requirements into product stacks, and destroys the item.
-						RecipeDef storedRecipe = MaintenanceUtility.FindCraftRecipe(thing.def, curJob.GetTarget(TargetIndex.A).Thing?.def, null);
-						Dictionary<ThingDef, int> materials = MaintenanceUtility.CalculateRequirements(thing, storedRecipe, false);
-						list = MaintenanceUtility.MakeProducts(materials);
+						RecipeDef craftRecipe = MaintenanceUtility.FindCraftRecipe(thing.def, curJob.GetTarget(TargetIndex.A).Thing?.def, null);
+						Dictionary<ThingDef, int> materials = MaintenanceUtility.CalculateRequirements(thing, craftRecipe, false);
+						products = MaintenanceUtility.MakeProducts(materials);
 						if (!thing.Destroyed)
 						{
 							thing.Destroy(DestroyMode.Vanish);
 						}
 					}
-					MaintenanceUtility.DebugLogMaintenanceFinish(curJob, actor, thing, ingredients, list, "success", this.TrackedMaterialsText());
+					MaintenanceUtility.DebugLogMaintenanceFinish(curJob, actor, thing, ingredients, products, "success", this.TrackedMaterialsText());
 					curJob.bill.Notify_IterationCompleted(actor, ingredients);
-					RecordsUtility.Notify_BillDone(actor, list);
+					RecordsUtility.Notify_BillDone(actor, products);
 					// This call ends the current job or replaces it with a haul job.
-					JobDriver_MaintenanceBill.StoreProductsOrDrop(actor, curJob.bill, list);
+					JobDriver_MaintenanceBill.StoreProductsOrDrop(actor, curJob.bill, products);
 				}
 			};
 			return toil;
@@ -208,26 +208,26 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord> FindMaintenanceMaterialsInJob(Job job, Thing target)
 		{
-			List<LocalTargetInfo> list = job.GetTargetQueue(TargetIndex.B);
+			List<LocalTargetInfo> targetQueue = job.GetTargetQueue(TargetIndex.B);
 			List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord> result;
-			if (list.NullOrEmpty<LocalTargetInfo>() || job.countQueue.NullOrEmpty<int>())
+			if (targetQueue.NullOrEmpty<LocalTargetInfo>() || job.countQueue.NullOrEmpty<int>())
 			{
 				result = new List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>();
 			}
 			else
 			{
-				List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord> list2 = new List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>();
-				int num = Math.Min(list.Count, job.countQueue.Count);
-				for (int i = 0; i < num; i++)
+				List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord> materials = new List<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>();
+				int pairCount = Math.Min(targetQueue.Count, job.countQueue.Count);
+				for (int i = 0; i < pairCount; i++)
 				{
-					Thing thing = list[i].Thing;
-					int num2 = job.countQueue[i];
-					if (thing != null && thing != target && num2 > 0)
+					Thing thing = targetQueue[i].Thing;
+					int count = job.countQueue[i];
+					if (thing != null && thing != target && count > 0)
 					{
-						list2.Add(new JobDriver_MaintenanceBill.MaintenanceIngredientRecord(thing, num2));
+						materials.Add(new JobDriver_MaintenanceBill.MaintenanceIngredientRecord(thing, count));
 					}
 				}
-				result = list2;
+				result = materials;
 			}
 			return result;
 		}
@@ -240,39 +240,39 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private bool ConsumeRepairMaterials(Pawn actor, Job curJob, List<Thing> ingredients, Thing target)
 		{
-			Dictionary<ThingDef, int> dictionary = this.RequiredMaterialCounts(curJob, target);
-			this.lastRepairRequiredMaterials = JobDriver_MaintenanceBill.MaterialsText(dictionary);
+			Dictionary<ThingDef, int> required = this.RequiredMaterialCounts(curJob, target);
+			this.lastRepairRequiredMaterials = JobDriver_MaintenanceBill.MaterialsText(required);
 			this.lastRepairConsumptionRemainder = "none";
 			this.lastRepairConsumptionLog.Clear();
 			// No requirements counts as a failed repair, not a free one.
 			bool result;
-			if (dictionary.Count == 0)
+			if (required.Count == 0)
 			{
 				this.lastRepairConsumptionRemainder = "no-requirements";
 				result = false;
 			}
 			else
 			{
-				Dictionary<Thing, string> dictionary2 = new Dictionary<Thing, string>();
+				Dictionary<Thing, string> candidates = new Dictionary<Thing, string>();
 				for (int i = 0; i < ingredients.Count; i++)
 				{
 					Thing thing = ingredients[i];
-					JobDriver_MaintenanceBill.AddMaterialCandidate(dictionary2, thing, dictionary, target, "ingredients");
+					JobDriver_MaintenanceBill.AddMaterialCandidate(candidates, thing, required, target, "ingredients");
 				}
-				JobDriver_MaintenanceBill.AddMaterialCandidate(dictionary2, actor.carryTracker?.CarriedThing, dictionary, target, "carry");
+				JobDriver_MaintenanceBill.AddMaterialCandidate(candidates, actor.carryTracker?.CarriedThing, required, target, "carry");
 				Map map = actor.Map;
 				if (map != null)
 				{
 					IntVec3 cell = curJob.GetTarget(TargetIndex.C).Cell;
 					// Searches within radius 8 of the ingredient cell, the pawn, and the bench's
 					// interaction cell and position.
-					JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, cell, map, dictionary, target, "ingredientCell", 8f);
-					JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, actor.Position, map, dictionary, target, "actor", 8f);
-					Thing thing2 = curJob.GetTarget(TargetIndex.A).Thing;
-					if (thing2 != null)
+					JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(candidates, cell, map, required, target, "ingredientCell", 8f);
+					JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(candidates, actor.Position, map, required, target, "actor", 8f);
+					Thing bench = curJob.GetTarget(TargetIndex.A).Thing;
+					if (bench != null)
 					{
-						JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, thing2.InteractionCell, map, dictionary, target, "benchInteraction", 8f);
-						JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(dictionary2, thing2.Position, map, dictionary, target, "bench", 8f);
+						JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(candidates, bench.InteractionCell, map, required, target, "benchInteraction", 8f);
+						JobDriver_MaintenanceBill.AddMaterialCandidatesNearCell(candidates, bench.Position, map, required, target, "bench", 8f);
 					}
 				}
 				if (!this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>())
@@ -280,11 +280,11 @@ namespace MendAndRecycleUpdate
 					for (int j = 0; j < this.maintenanceMaterials.Count; j++)
 					{
 						JobDriver_MaintenanceBill.MaintenanceIngredientRecord maintenanceIngredientRecord = this.maintenanceMaterials[j];
-						JobDriver_MaintenanceBill.AddMaterialCandidate(dictionary2, maintenanceIngredientRecord.thing, dictionary, target, "trackedSource");
+						JobDriver_MaintenanceBill.AddMaterialCandidate(candidates, maintenanceIngredientRecord.thing, required, target, "trackedSource");
 					}
 				}
 				// A dry run on a copy, so nothing is destroyed when the materials fall short.
-				Dictionary<ThingDef, int> remaining = JobDriver_MaintenanceBill.RemainingAfterCandidates(dictionary, dictionary2.Keys);
+				Dictionary<ThingDef, int> remaining = JobDriver_MaintenanceBill.RemainingAfterCandidates(required, candidates.Keys);
 				if (!JobDriver_MaintenanceBill.AllMaterialsConsumed(remaining))
 				{
 					this.lastRepairConsumptionRemainder = JobDriver_MaintenanceBill.RemainingMaterialsText(remaining);
@@ -294,17 +294,17 @@ namespace MendAndRecycleUpdate
 				{
 					// Consumption lowers the counts in the requirements dictionary itself, which
 					// from here on holds what is still missing.
-					HashSet<Thing> hashSet = new HashSet<Thing>();
-					foreach (KeyValuePair<Thing, string> keyValuePair in dictionary2)
+					HashSet<Thing> consumed = new HashSet<Thing>();
+					foreach (KeyValuePair<Thing, string> candidate in candidates)
 					{
-						this.TryConsumeMaterialThing(keyValuePair.Key, dictionary, hashSet, target, keyValuePair.Value);
-						if (JobDriver_MaintenanceBill.AllMaterialsConsumed(dictionary))
+						this.TryConsumeMaterialThing(candidate.Key, required, consumed, target, candidate.Value);
+						if (JobDriver_MaintenanceBill.AllMaterialsConsumed(required))
 						{
 							break;
 						}
 					}
-					this.lastRepairConsumptionRemainder = JobDriver_MaintenanceBill.RemainingMaterialsText(dictionary);
-					result = JobDriver_MaintenanceBill.AllMaterialsConsumed(dictionary);
+					this.lastRepairConsumptionRemainder = JobDriver_MaintenanceBill.RemainingMaterialsText(required);
+					result = JobDriver_MaintenanceBill.AllMaterialsConsumed(required);
 				}
 			}
 			return result;
@@ -335,7 +335,7 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private Dictionary<ThingDef, int> RequiredMaterialCounts(Job curJob, Thing target)
 		{
-			Dictionary<ThingDef, int> dictionary = new Dictionary<ThingDef, int>();
+			Dictionary<ThingDef, int> counts = new Dictionary<ThingDef, int>();
 			Dictionary<ThingDef, int> result;
 			if (!this.maintenanceMaterials.NullOrEmpty<JobDriver_MaintenanceBill.MaintenanceIngredientRecord>())
 			{
@@ -344,14 +344,14 @@ namespace MendAndRecycleUpdate
 					JobDriver_MaintenanceBill.MaintenanceIngredientRecord maintenanceIngredientRecord = this.maintenanceMaterials[i];
 					if (maintenanceIngredientRecord.thingDef != null && maintenanceIngredientRecord.count > 0)
 					{
-						if (!dictionary.ContainsKey(maintenanceIngredientRecord.thingDef))
+						if (!counts.ContainsKey(maintenanceIngredientRecord.thingDef))
 						{
-							dictionary[maintenanceIngredientRecord.thingDef] = 0;
+							counts[maintenanceIngredientRecord.thingDef] = 0;
 						}
-						dictionary[maintenanceIngredientRecord.thingDef] += maintenanceIngredientRecord.count;
+						counts[maintenanceIngredientRecord.thingDef] += maintenanceIngredientRecord.count;
 					}
 				}
-				result = dictionary;
+				result = counts;
 			}
 			else
 			{
@@ -370,22 +370,22 @@ namespace MendAndRecycleUpdate
 		{
 			if (thing != null && thing != target && !thing.Destroyed && !consumed.Contains(thing))
 			{
-				int num;
-				if (remaining.TryGetValue(thing.def, out num) && num > 0)
+				int needed;
+				if (remaining.TryGetValue(thing.def, out needed) && needed > 0)
 				{
-					int num2 = Math.Min(num, thing.stackCount);
+					int consume = Math.Min(needed, thing.stackCount);
 					int stackCount = thing.stackCount;
 					consumed.Add(thing);
-					if (num2 >= thing.stackCount)
+					if (consume >= thing.stackCount)
 					{
 						thing.Destroy(DestroyMode.Vanish);
 					}
 					else
 					{
-						Thing thing2 = thing.SplitOff(num2);
-						thing2.Destroy(DestroyMode.Vanish);
+						Thing split = thing.SplitOff(consume);
+						split.Destroy(DestroyMode.Vanish);
 					}
-					remaining[thing.def] = num - num2;
+					remaining[thing.def] = needed - consume;
 					this.lastRepairConsumptionLog.Add(string.Concat(new string[]
 					{
 						source,
@@ -394,7 +394,7 @@ namespace MendAndRecycleUpdate
 						"#",
 						thing.thingIDNumber.ToString(),
 						" consume=",
-						num2.ToString(),
+						consume.ToString(),
 						" before=",
 						stackCount.ToString(),
 						" after=",
@@ -438,17 +438,17 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static string RemainingMaterialsText(Dictionary<ThingDef, int> remaining)
 		{
-			List<string> list = (from pair in remaining
+			List<string> parts = (from pair in remaining
 			where pair.Value > 0
 			select pair.Key.defName + "x" + pair.Value.ToString()).ToList<string>();
 			string result;
-			if (list.Count == 0)
+			if (parts.Count == 0)
 			{
 				result = "none";
 			}
 			else
 			{
-				result = string.Join(",", list);
+				result = string.Join(",", parts);
 			}
 			return result;
 		}
@@ -493,7 +493,7 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static List<Thing> CalculatePlacedIngredients(Job job)
 		{
-			List<Thing> list = new List<Thing>();
+			List<Thing> ingredients = new List<Thing>();
 			if (job.placedThings != null)
 			{
 				for (int i = 0; i < job.placedThings.Count; i++)
@@ -511,12 +511,12 @@ namespace MendAndRecycleUpdate
 							thing = thingCountClass.thing;
 						}
 						thingCountClass.Count = 0;
-						list.Add(thing);
+						ingredients.Add(thing);
 					}
 				}
 			}
 			job.placedThings = null;
-			return list;
+			return ingredients;
 		}
 
 		/// <summary>
@@ -541,10 +541,10 @@ namespace MendAndRecycleUpdate
 		{
 			if (cell.IsValid && map != null && cell.InBounds(map))
 			{
-				List<Thing> list = cell.GetThingList(map).ToList<Thing>();
-				for (int i = 0; i < list.Count; i++)
+				List<Thing> things = cell.GetThingList(map).ToList<Thing>();
+				for (int i = 0; i < things.Count; i++)
 				{
-					JobDriver_MaintenanceBill.AddMaterialCandidate(candidates, list[i], remaining, target, source + "@" + cell.ToString());
+					JobDriver_MaintenanceBill.AddMaterialCandidate(candidates, things[i], remaining, target, source + "@" + cell.ToString());
 				}
 			}
 		}
@@ -557,8 +557,8 @@ namespace MendAndRecycleUpdate
 		{
 			if (thing != null && thing != target && !thing.Destroyed && !candidates.ContainsKey(thing))
 			{
-				int num;
-				if (remaining.TryGetValue(thing.def, out num) && num > 0)
+				int needed;
+				if (remaining.TryGetValue(thing.def, out needed) && needed > 0)
 				{
 					candidates[thing] = source;
 				}
@@ -571,16 +571,16 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static Dictionary<ThingDef, int> RemainingAfterCandidates(Dictionary<ThingDef, int> required, IEnumerable<Thing> candidates)
 		{
-			Dictionary<ThingDef, int> dictionary = new Dictionary<ThingDef, int>(required);
+			Dictionary<ThingDef, int> remaining = new Dictionary<ThingDef, int>(required);
 			foreach (Thing thing in candidates)
 			{
-				int num = 0;
-				if (thing != null && !thing.Destroyed && dictionary.TryGetValue(thing.def, out num) && num > 0)
+				int needed = 0;
+				if (thing != null && !thing.Destroyed && remaining.TryGetValue(thing.def, out needed) && needed > 0)
 				{
-					dictionary[thing.def] = num - Math.Min(num, thing.stackCount);
+					remaining[thing.def] = needed - Math.Min(needed, thing.stackCount);
 				}
 			}
-			return dictionary;
+			return remaining;
 		}
 
 		/// <summary>
@@ -612,22 +612,22 @@ namespace MendAndRecycleUpdate
 						GenPlace.TryPlaceThing(products[j], actor.Position, actor.Map, ThingPlaceMode.Near, null, null, null);
 					}
 					Thing thing = products[0];
-					IntVec3 invalid = IntVec3.Invalid;
+					IntVec3 storeCell = IntVec3.Invalid;
 					if (bill.GetStoreMode() == BillStoreModeDefOf.BestStockpile)
 					{
-						StoreUtility.TryFindBestBetterStoreCellFor(thing, actor, actor.Map, StoragePriority.Unstored, actor.Faction, out invalid, true);
+						StoreUtility.TryFindBestBetterStoreCellFor(thing, actor, actor.Map, StoragePriority.Unstored, actor.Faction, out storeCell, true);
 					}
 					else
 					{
 						if (bill.GetStoreMode() == BillStoreModeDefOf.SpecificStockpile)
 						{
-							StoreUtility.TryFindBestBetterStoreCellForIn(thing, actor, actor.Map, StoragePriority.Unstored, actor.Faction, bill.GetSlotGroup(), out invalid, true);
+							StoreUtility.TryFindBestBetterStoreCellForIn(thing, actor, actor.Map, StoragePriority.Unstored, actor.Faction, bill.GetSlotGroup(), out storeCell, true);
 						}
 					}
-					if (invalid.IsValid && actor.carryTracker.TryStartCarry(thing))
+					if (storeCell.IsValid && actor.carryTracker.TryStartCarry(thing))
 					{
 						// Starting the haul job ends this one with Succeeded.
-						actor.jobs.StartJob(HaulAIUtility.HaulToCellStorageJob(actor, thing, invalid, false), JobCondition.Succeeded, null, false, true, null, null, false, false, null, false, true, false);
+						actor.jobs.StartJob(HaulAIUtility.HaulToCellStorageJob(actor, thing, storeCell, false), JobCondition.Succeeded, null, false, true, null, null, false, false, null, false, true, false);
 					}
 					else
 					{
