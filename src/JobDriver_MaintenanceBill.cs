@@ -323,7 +323,7 @@ namespace MendAndRecycleUpdate
 					Thing thing = ingredients[i];
 					if (thing != null && !thing.Destroyed && !thing.Spawned)
 					{
-						GenPlace.TryPlaceThing(thing, actor.Position, actor.Map, ThingPlaceMode.Near, null, null, null);
+						GenPlace.TryPlaceThing(thing, actor.Position, actor.Map, ThingPlaceMode.Near);
 					}
 				}
 			}
@@ -601,7 +601,7 @@ namespace MendAndRecycleUpdate
 				{
 					for (int i = 0; i < products.Count; i++)
 					{
-						GenPlace.TryPlaceThing(products[i], actor.Position, actor.Map, ThingPlaceMode.Near, null, null, null);
+						GenPlace.TryPlaceThing(products[i], actor.Position, actor.Map, ThingPlaceMode.Near);
 					}
 					actor.jobs.EndCurrentJob(JobCondition.Succeeded, true);
 				}
@@ -609,7 +609,7 @@ namespace MendAndRecycleUpdate
 				{
 					for (int j = 1; j < products.Count; j++)
 					{
-						GenPlace.TryPlaceThing(products[j], actor.Position, actor.Map, ThingPlaceMode.Near, null, null, null);
+						GenPlace.TryPlaceThing(products[j], actor.Position, actor.Map, ThingPlaceMode.Near);
 					}
 					Thing thing = products[0];
 					IntVec3 storeCell = IntVec3.Invalid;
@@ -627,11 +627,11 @@ namespace MendAndRecycleUpdate
 					if (storeCell.IsValid && actor.carryTracker.TryStartCarry(thing))
 					{
 						// Starting the haul job ends this one with Succeeded.
-						actor.jobs.StartJob(HaulAIUtility.HaulToCellStorageJob(actor, thing, storeCell, false), JobCondition.Succeeded, null, false, true, null, null, false, false, null, false, true, false);
+						actor.jobs.StartJob(HaulAIUtility.HaulToCellStorageJob(actor, thing, storeCell, false), JobCondition.Succeeded);
 					}
 					else
 					{
-						GenPlace.TryPlaceThing(thing, actor.Position, actor.Map, ThingPlaceMode.Near, null, null, null);
+						GenPlace.TryPlaceThing(thing, actor.Position, actor.Map, ThingPlaceMode.Near);
 						actor.jobs.EndCurrentJob(JobCondition.Succeeded, true);
 					}
 				}

@@ -489,7 +489,7 @@ namespace Verse.AI
             this.pawn = pawn;
         }
 
-        public void StartJob(Job newJob, JobCondition lastJobEndCondition = JobCondition.None, object jobGiver = null, bool resumeCurJobAfterwards = false, bool cancelBusyStances = true, object thinkTree = null, object tag = null, bool fromQueue = false, bool canReturnCurJobToPool = false, bool? keepCarryingThingOverride = null, bool continueSleeping = false, bool addToJobsThisTick = true, bool preToilReservationsCanFail = false)
+        public void StartJob(Job newJob, JobCondition lastJobEndCondition = JobCondition.None)
         {
             if (curJob != null)
             {

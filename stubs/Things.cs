@@ -335,7 +335,7 @@ namespace Verse
         /// Direct puts the thing on the cell; Near on the nearest cell in bounds that holds no
         /// other item.
         /// </summary>
-        public static bool TryPlaceThing(Thing thing, IntVec3 center, Map map, ThingPlaceMode mode, Action<Thing, int> placedAction = null, Predicate<IntVec3> nearPlaceValidator = null, object rot = null)
+        public static bool TryPlaceThing(Thing thing, IntVec3 center, Map map, ThingPlaceMode mode)
         {
             var cell = mode == ThingPlaceMode.Direct
                 ? center
@@ -346,7 +346,6 @@ namespace Verse
             }
 
             GenSpawn.Spawn(thing, cell, map);
-            placedAction?.Invoke(thing, thing.stackCount);
             return true;
         }
     }
