@@ -95,7 +95,6 @@ namespace MendAndRecycleUpdate
 			// interaction cell can no longer be reached.
 			yield return Toils_Recipe.DoRecipeWork().FailOnDespawnedNullOrForbiddenPlacedThings(TargetIndex.A).FailOnCannotTouch(TargetIndex.A, PathEndMode.InteractionCell);
 			yield return this.FinishMaintenanceAndStartStoringProduct();
-			yield break;
 		}
 
 		private Toil FinishMaintenanceAndStartStoringProduct()
@@ -119,7 +118,7 @@ namespace MendAndRecycleUpdate
 				List<Thing> ingredients = JobDriver_MaintenanceBill.CalculatePlacedIngredients(curJob);
 				// Prefers a placed ingredient that counts as a maintenance item and falls back to
 				// the target recorded at the start.
-				Thing thing = ingredients.FirstOrDefault((Thing x) => MaintenanceUtility.IsMaintenanceItem(x)) ?? this.maintenanceTarget;
+				Thing thing = ingredients.FirstOrDefault(MaintenanceUtility.IsMaintenanceItem) ?? this.maintenanceTarget;
 				if (thing == null)
 				{
 					MaintenanceUtility.DebugLogMaintenanceFinish(curJob, actor, null, ingredients, null, "missing-target", this.TrackedMaterialsText());
@@ -386,22 +385,7 @@ namespace MendAndRecycleUpdate
 						split.Destroy(DestroyMode.Vanish);
 					}
 					remaining[thing.def] = needed - consume;
-					this.lastRepairConsumptionLog.Add(string.Concat(new string[]
-					{
-						source,
-						":",
-						thing.def.defName,
-						"#",
-						thing.thingIDNumber.ToString(),
-						" consume=",
-						consume.ToString(),
-						" before=",
-						stackCount.ToString(),
-						" after=",
-						thing.Destroyed ? "destroyed" : thing.stackCount.ToString(),
-						" remaining=",
-						remaining[thing.def].ToString()
-					}));
+					this.lastRepairConsumptionLog.Add(source + ":" + thing.def.defName + "#" + thing.thingIDNumber.ToString() + " consume=" + consume.ToString() + " before=" + stackCount.ToString() + " after=" + (thing.Destroyed ? "destroyed" : thing.stackCount.ToString()) + " remaining=" + remaining[thing.def].ToString());
 				}
 			}
 		}
@@ -428,7 +412,7 @@ namespace MendAndRecycleUpdate
 			else
 			{
 				result = string.Join(", ", (from x in this.maintenanceMaterials
-				select x.thing?.def?.defName + "#" + x.thing?.thingIDNumber.ToString() + "x" + x.count.ToString() + " start=" + x.startStackCount.ToString() + " now=" + ((x.thing == null || x.thing.Destroyed) ? "destroyed" : x.thing.stackCount.ToString())).ToArray<string>()) + " required=" + (this.lastRepairRequiredMaterials ?? "n/a") + " remainingAfterConsume=" + (this.lastRepairConsumptionRemainder ?? "n/a") + " consumed=" + this.ConsumptionText();
+				select x.thing?.def?.defName + "#" + x.thing?.thingIDNumber.ToString() + "x" + x.count.ToString() + " start=" + x.startStackCount.ToString() + " now=" + ((x.thing == null || x.thing.Destroyed) ? "destroyed" : x.thing.stackCount.ToString()))) + " required=" + (this.lastRepairRequiredMaterials ?? "n/a") + " remainingAfterConsume=" + (this.lastRepairConsumptionRemainder ?? "n/a") + " consumed=" + this.ConsumptionText();
 			}
 			return result;
 		}
