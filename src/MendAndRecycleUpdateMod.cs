@@ -507,33 +507,30 @@ namespace MendAndRecycleUpdate
                         MaintenanceUtility.WarnNoRepairMaterials(bill, billGiver, target, craftRecipe);
                         continue;
                     }
-                    if (repairIngredients.Count > 0)
+                    var foundIngredients = new List<ThingCount>();
+                    if (!WorkGiver_DoBill.TryFindBestFixedIngredients(repairIngredients, pawn, billGiver, foundIngredients, bill.ingredientSearchRadius))
                     {
-                        var foundIngredients = new List<ThingCount>();
-                        if (!WorkGiver_DoBill.TryFindBestFixedIngredients(repairIngredients, pawn, billGiver, foundIngredients, bill.ingredientSearchRadius))
+                        skippedMissingMaterials++;
+                        if (firstMissingRequirements == null)
                         {
-                            skippedMissingMaterials++;
-                            if (firstMissingRequirements == null)
-                            {
-                                firstMissingRequirements = repairIngredients;
-                            }
-                            continue;
+                            firstMissingRequirements = repairIngredients;
                         }
-                        // The found stacks are checked again against the exact per-def costs. A
-                        // target is skipped when the fixed-ingredient search succeeds but the
-                        // stacks it returns add up to less than the costs.
-                        if (!MaterialsSatisfyRequirements(foundIngredients, costs))
-                        {
-                            skippedMissingMaterials++;
-                            if (firstMissingRequirements == null)
-                            {
-                                firstMissingRequirements = repairIngredients;
-                            }
-                            MaintenanceUtility.WarnInsufficientFoundRepairMaterials(bill, billGiver, target, costs, foundIngredients);
-                            continue;
-                        }
-                        finalIngredients.AddRange(foundIngredients);
+                        continue;
                     }
+                    // The found stacks are checked again against the exact per-def costs. A
+                    // target is skipped when the fixed-ingredient search succeeds but the
+                    // stacks it returns add up to less than the costs.
+                    if (!MaterialsSatisfyRequirements(foundIngredients, costs))
+                    {
+                        skippedMissingMaterials++;
+                        if (firstMissingRequirements == null)
+                        {
+                            firstMissingRequirements = repairIngredients;
+                        }
+                        MaintenanceUtility.WarnInsufficientFoundRepairMaterials(bill, billGiver, target, costs, foundIngredients);
+                        continue;
+                    }
+                    finalIngredients.AddRange(foundIngredients);
                 }
 
                 // Reached straight away for recycling recipes, where the target alone is the
