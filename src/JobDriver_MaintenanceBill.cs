@@ -315,7 +315,7 @@ namespace MendAndRecycleUpdate
 		/// </summary>
 		private static void RestoreUnfinishedRepairThings(Pawn actor, List<Thing> ingredients, Thing target)
 		{
-			if (actor?.Map != null && !ingredients.NullOrEmpty())
+			if (actor?.Map != null && !ingredients.NullOrEmpty<Thing>())
 			{
 				for (int i = 0; i < ingredients.Count; i++)
 				{
